@@ -435,6 +435,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
                   {
                     continue;
                   }
+                  // 閉じないと Mono は次の GetProcessById で終了したプロセスのハンドルを返す
+                  prc.Close();
                   return false;
                 }
                 else
