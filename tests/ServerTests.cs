@@ -15,7 +15,7 @@ public class ServerTests
 	const string Bootup1 = "bootup IpAddress=127.0.0.2 ModelName=DR-100 Location=Office 1F";
 
 	[Fact]
-	public void Start_ServesRegistrationAndSsdp_ThenEndsWithoutClient()
+	public void Start_PrintsStartLines_ThenEndsWithoutClient()
 	{
 		using (Proc server = Proc.Mono("AdvertiseServer.exe"))
 		{
@@ -113,11 +113,8 @@ public class ServerTests
 	[Fact]
 	public void SsdpPortTaken_FinderRelaysBootupAndByebye()
 	{
-		using (Socket holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+		using (UdpClient holder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1900)))
 		{
-			// Mono は SO_REUSEADDR を付けるので、外さないとサーバも同じポートをバインドできてしまう
-			holder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
-			holder.Bind(new IPEndPoint(IPAddress.Loopback, 1900));
 			using (Proc server = Server("http://www.dradevio.com/service/"))
 			using (Proc example = Proc.Mono("Example.exe"))
 			using (Proc device = Proc.Mono("Device.exe", "127.0.0.2 ../stubs/device1.xml 127.0.0.1:1900"))

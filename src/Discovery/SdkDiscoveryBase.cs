@@ -25,6 +25,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery
 			{
 				using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 				{
+					// Mono は SO_REUSEADDR を付けるので、外して他のソケットが持つポートを使用中と判定する
+					sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
 					sock.Bind(new IPEndPoint(GetLocalIPAddress(false), 1900));
 				}
 				return true;
