@@ -1,6 +1,6 @@
 // スタブ: Windows の UPnP デバイスファインダの代わり。Impl/UPnPDeviceFinderNET.dll として読み込まれる。
 // uri を ST にした M-SEARCH を SSDP アドレス (設定 SsdpAddress, 既定 239.255.255.250:1900) に送り、
-// 応答した機器をローカルアドレス:11003 に "NTS: ssdp:alive / BASEURL / USN" で中継する。
+// 応答した機器を SDK のローカルアドレス:11003 に "NTS: ssdp:alive / BASEURL / USN" で中継する。
 // 最初の検索の後に SEARCHCOMPLETE を送り、数秒ごとに検索し直して、応答しなくなった機器を ssdp:byebye で中継する。
 using System;
 using System.Collections;
@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using DRADEVIO.OpenApiSDK.Inner.Base.Discovery;
 
 namespace UPnPDeviceFinderNET
 {
@@ -26,12 +27,7 @@ namespace UPnPDeviceFinderNET
 		{
 			string[] ssdp = (ConfigurationManager.AppSettings["SsdpAddress"] ?? "239.255.255.250:1900").Split(':');
 			IPEndPoint searchTo = new IPEndPoint(IPAddress.Parse(ssdp[0]), int.Parse(ssdp[1]));
-			IPAddress local = null;
-			foreach (IPAddress addr in Dns.GetHostAddresses(ConfigurationManager.AppSettings["LocalHostName"] ?? Dns.GetHostName()))
-			{
-				if (local == null && addr.AddressFamily == AddressFamily.InterNetwork)
-					local = addr;
-			}
+			IPAddress local = SdkDiscoveryBase.GetLocalIPAddress(false);
 			IPEndPoint server = new IPEndPoint(local, 11003);
 
 			// USN → LOCATION
