@@ -103,43 +103,53 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
 
           Socket sock = listener.AcceptSocket();
 
-          cbytes = sock.Receive(stateObject.m_Buffer, 0,
-                      stateObject.m_BufferSize, SocketFlags.None);
+          // 1 つの接続の受信・送信の失敗では受付を止めない
+          try
+          {
+            Array.Clear(stateObject.m_Buffer, 0, stateObject.m_BufferSize);
+            cbytes = sock.Receive(stateObject.m_Buffer, 0,
+                        stateObject.m_BufferSize, SocketFlags.None);
 
-          if (cbytes > 0)
+            if (cbytes > 0)
+            {
+              m_debuglog.OutputFormattedDebugString(this.m_ClassName
+                              + ".CreateSearchInfoCallback()  RECEIVE: {0}\n"
+                              , System.Text.Encoding.UTF8.GetString(stateObject.m_Buffer));
+              String strResponse = System.Text.Encoding.UTF8.GetString(stateObject.m_Buffer, 0, cbytes);
+
+              if ((strResponse.IndexOf("SEARCHCOMPLETE") >= 0))
+              {
+                m_debuglog.OutputFormattedDebugString(this.m_ClassName
+                                + ".CreateSearchInfoCallback()  SearchComplete!!\n");
+              }
+
+              string strType = HttpMethods.GetTagValue("NTS", strResponse);
+              if (strType == null || strType == "")
+              {
+                m_debuglog.OutputFormattedDebugString(this.m_ClassName
+                                + ".CreateSearchInfoCallback()"
+                                + "  NG(HttpMethods.GetTagValue()): strType is null\n");
+                sock.Close();
+                continue;
+              }
+              if (strType.StartsWith("ssdp:alive") || strType.StartsWith("\"ssdp:alive\"")
+                                || strType.StartsWith("ssdp:byebye") || strType.StartsWith("\"ssdp:byebye\""))
+              {
+                Thread t = new Thread(new ThreadStart(this.CreateSearchInfoCallback));
+                t.Name = Thread.CurrentThread.Name + ":CreateSearchInfoCallback";
+                t.Start();
+                manualEvent.WaitOne();
+              }
+            }
+
+            cbytes = sock.Send(System.Text.Encoding.UTF8.GetBytes(strAccept), 0,
+                      strAccept.Length, SocketFlags.None);
+          }
+          catch (SocketException se)
           {
             m_debuglog.OutputFormattedDebugString(this.m_ClassName
-                            + ".CreateSearchInfoCallback()  RECEIVE: {0}\n"
-                            , System.Text.Encoding.UTF8.GetString(stateObject.m_Buffer));
-            String strResponse = System.Text.Encoding.UTF8.GetString(stateObject.m_Buffer, 0, cbytes);
-
-            if ((strResponse.IndexOf("SEARCHCOMPLETE") >= 0))
-            {
-              m_debuglog.OutputFormattedDebugString(this.m_ClassName
-                              + ".CreateSearchInfoCallback()  SearchComplete!!\n");
-            }
-
-            string strType = HttpMethods.GetTagValue("NTS", strResponse);
-            if (strType == null || strType == "")
-            {
-              m_debuglog.OutputFormattedDebugString(this.m_ClassName
-                              + ".CreateSearchInfoCallback()"
-                              + "  NG(HttpMethods.GetTagValue()): strType is null\n");
-              sock.Close();
-              continue;
-            }
-            if (strType.StartsWith("ssdp:alive") || strType.StartsWith("\"ssdp:alive\"")
-                              || strType.StartsWith("ssdp:byebye") || strType.StartsWith("\"ssdp:byebye\""))
-            {
-              Thread t = new Thread(new ThreadStart(this.CreateSearchInfoCallback));
-              t.Name = Thread.CurrentThread.Name + ":CreateSearchInfoCallback";
-              t.Start();
-              manualEvent.WaitOne();
-            }
+                            + ".StartServer()  NG:{0}\n", se.Message);
           }
-
-          cbytes = sock.Send(System.Text.Encoding.UTF8.GetBytes(strAccept), 0,
-                    strAccept.Length, SocketFlags.None);
           sock.Close();
         }
       }
@@ -204,8 +214,15 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
       tmpStr = tmpStr.Replace("http://", "");
       tmpStr = tmpStr.TrimStart(' ');
       string[] hostInfo = tmpStr.Split(new char[] { ':', '/' });
-      if (hostInfo.Length > 0)
-        so.m_Object = IPAddress.Parse(hostInfo[0]);
+      IPAddress hostAddr;
+      if (IPAddress.TryParse(hostInfo[0], out hostAddr) == false)
+      {
+        m_debuglog.OutputFormattedDebugString(this.m_ClassName
+                        + ".CreateSearchInfoCallback()"
+                        + "  NG(IPAddress.TryParse()): BASEURL host is not an IP address\n");
+        return false;
+      }
+      so.m_Object = hostAddr;
 
       string strUsn = HttpMethods.GetTagValue("USN", rcvStr);
       so.m_MacAddress = HttpMethods.UsnToMacAddress(strUsn);

@@ -76,7 +76,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
 			ReceiveStateObject so = new ReceiveStateObject(null, null);
 			IPAddress localaddr = GetLocalIPAddress(false);
 			Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-			EndPoint localEP = new IPEndPoint(localaddr, 1900);
+			EndPoint localEP = (localaddr == null) ? null : new IPEndPoint(localaddr, 1900);
 
 			try
 			{

@@ -343,6 +343,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
     protected static bool NotifyAdvertise(AdvertiseClient advertiseClient, object[] objIn, object[] objOut)
     {
       CMSKDebugLog3 logger = new CMSKDebugLog3("[AdvertiseServer] ");
+      TcpClient client = null;
 
       try
       {
@@ -355,7 +356,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
         byte[] bytes = new byte[256];
 
         // ソケットの作成
-        TcpClient client = new TcpClient();
+        client = new TcpClient();
         if (client == null)
         {
           logger.OutputFormattedDebugString("NotifyAdvertise()  NG: client is null.\n");
@@ -396,6 +397,9 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
       {
         logger.OutputFormattedDebugString("NotifyAdvertise()  NG: {0}\n"
                       , e.Message);
+        // 失敗してもソケットとストリームを閉じる
+        if (client != null)
+          client.Close();
         return false;
       }
       return true;

@@ -64,7 +64,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
 			hashProp["port"] = m_rcsPort;
 			hashProp["bindTo"] = "127.0.0.1";
 			BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider();
-			provider.TypeFilterLevel = TypeFilterLevel.Full;
+			provider.TypeFilterLevel = TypeFilterLevel.Low;
 			TcpChannel tcpCh = new TcpChannel(hashProp, null, provider);
 			try
 			{

@@ -117,17 +117,32 @@ public class ServerTests
 		{
 			using (Proc server = Server("http://www.dradevio.com/service/"))
 			using (Proc example = Proc.Mono("Example.exe"))
-			using (Proc device = Proc.Mono("Device.exe", "127.0.0.2 ../stubs/device1.xml 127.0.0.1:1900"))
 			{
 				Assert.Contains("AdvertiseServer START  (AdvertiseServer Class)", server.Output);
-				Assert.True(example.WaitFor(Bootup1, 30), example.Output + server.Output);
-				// SEARCHCOMPLETE には NTS がないので断られ、サーバはそのまま続ける
-				Assert.True(server.WaitFor("SearchComplete!!"), server.Output);
-				Assert.True(server.WaitFor("strType is null"), server.Output);
+				// 受信前にリセットされた接続の後も、IP アドレスでない BASEURL の後も、受付は続く
+				using (Socket reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+				{
+					reset.Connect("127.0.0.1", 11003);
+					reset.LingerState = new LingerOption(true, 0);
+				}
+				using (TcpClient named = new TcpClient("127.0.0.1", 11003))
+				{
+					byte[] msg = Encoding.ASCII.GetBytes("NTS: ssdp:alive\r\nBASEURL: http://device1/OpenAPI/DeviceDescription/\r\nUSN: " + Usn1 + "\r\n");
+					named.GetStream().Write(msg, 0, msg.Length);
+					named.GetStream().Read(new byte[256], 0, 256);
+				}
 
-				device.Enter();
-				Assert.True(example.WaitFor("byebye Usn=" + Usn1, 30), example.Output + server.Output);
-				Assert.Equal(1, example.Count("bootup"));
+				using (Proc device = Proc.Mono("Device.exe", "127.0.0.2 ../stubs/device1.xml 127.0.0.1:1900"))
+				{
+					Assert.True(example.WaitFor(Bootup1, 30), example.Output + server.Output);
+					// SEARCHCOMPLETE には NTS がないので断られ、サーバはそのまま続ける
+					Assert.True(server.WaitFor("SearchComplete!!"), server.Output);
+					Assert.True(server.WaitFor("strType is null"), server.Output);
+
+					device.Enter();
+					Assert.True(example.WaitFor("byebye Usn=" + Usn1, 30), example.Output + server.Output);
+					Assert.Equal(1, example.Count("bootup"));
+				}
 			}
 		}
 	}
