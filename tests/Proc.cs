@@ -69,7 +69,11 @@ class Proc : IDisposable
 
 	public bool WaitExit(int seconds)
 	{
-		return m_Process.WaitForExit(seconds * 1000);
+		if (!m_Process.WaitForExit(seconds * 1000))
+			return false;
+		// 時間指定の WaitForExit は非同期の出力の読み終わりを待たない
+		m_Process.WaitForExit();
+		return true;
 	}
 
 	public bool HasExited
