@@ -77,8 +77,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
       stateObject = new ReceiveStateObject(null, null);
 
       //ローカルのIPアドレスを取得する
-      IPAddress locadddr = GetLocalIPAddress(false);
-      if (locadddr == null)
+      IPAddress localaddr = GetLocalIPAddress(false);
+      if (localaddr == null)
       {
         m_debuglog.OutputFormattedDebugString(this.m_ClassName
                         + ".CreateSearchInfoCallback()  NG: localIPAddress is null.\n");
@@ -86,8 +86,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
       }
       m_debuglog.OutputFormattedDebugString(this.m_ClassName
                       + ".CreateSearchInfoCallback()  localIPAddress={0}\n"
-                      , locadddr.ToString());
-      TcpListener listener = new TcpListener(locadddr, 11003);
+                      , localaddr.ToString());
+      TcpListener listener = new TcpListener(localaddr, 11003);
       listener.Start();
 
       ManualResetEvent manualEvent = new ManualResetEvent(false);

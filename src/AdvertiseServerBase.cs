@@ -290,8 +290,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
                   objIns = base.CreateByebyeInfoInstance("ADVERTISE_BYEBYE_CALLBACK");
                   if (objIns != null)
                   {
-                    FieldInfo[] flsInfo = objIns.GetType().GetFields();
-                    foreach (FieldInfo fldInfo in flsInfo)
+                    FieldInfo[] fieldInfos = objIns.GetType().GetFields();
+                    foreach (FieldInfo fldInfo in fieldInfos)
                     {
                       if (usn != null)
                       {
@@ -474,7 +474,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
 
     protected void WatchClients()
     {
-      int retryCount = System.Environment.TickCount;
+      int startTickCount = System.Environment.TickCount;
       while (true)
       {
         if (ExitAll() == true)
@@ -484,7 +484,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
           Process.GetCurrentProcess().Kill();
         }
         //10秒間、委譲登録が１つも追加されなかったら終了
-        if ((SdkDiscoveryBase.m_AdvertiseClientTable.Count == 0) && ((System.Environment.TickCount - retryCount) > 10000))
+        if ((SdkDiscoveryBase.m_AdvertiseClientTable.Count == 0) && ((System.Environment.TickCount - startTickCount) > 10000))
         {
           m_debuglog.OutputFormattedDebugString(this.m_ClassName + ".WatchClients()"
             + "  ########## AdvertiseServer End ##########\n");
