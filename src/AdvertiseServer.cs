@@ -209,8 +209,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
                         + "  NG(HttpMethods.GetTagValue()): strBaseUrl is null\n");
         return false;
       }
-      string tmpStr = baseUrlString;
-      tmpStr = tmpStr.Replace("BASEURL", "");
+      string tmpStr = baseUrlString.Replace("BASEURL", "");
       tmpStr = tmpStr.Replace("http://", "");
       tmpStr = tmpStr.TrimStart(' ');
       string[] hostInfo = tmpStr.Split(new char[] { ':', '/' });
@@ -227,7 +226,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
       string strUsn = HttpMethods.GetTagValue("USN", rcvStr);
       so.m_MacAddress = HttpMethods.UsnToMacAddress(strUsn);
       m_debuglog.OutputFormattedDebugString("\nReceived from {0} :\n {1}\n"
-                      , ((IPAddress)so.m_Object).ToString()
+                      , so.m_Object.ToString()
                       , rcvStr);
       return true;
     }

@@ -121,8 +121,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
 
                 object[] objIn = new object[4];
                 objIn[0] = objIns;
-                objIn[2] = (int)0;
-                objIn[3] = (int)(-1);
+                objIn[2] = 0;
+                objIn[3] = -1;
 
                 // DoAdvertiseのコール通知
                 NotifyAdvertise(advertiseClient, objIn, null);
@@ -303,8 +303,8 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
                   }
                   objIn = new object[4];
                   objIn[1] = objIns;
-                  objIn[2] = (int)1;
-                  objIn[3] = (int)objIndex;
+                  objIn[2] = 1;
+                  objIn[3] = objIndex;
 
                   // ByebyeのコールNotify
                   NotifyAdvertise(advertiseClient, objIn, null);
@@ -335,8 +335,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
     {
       string url = "http://" + host + "/OpenAPI/DeviceDescription/";
       string strHttpRes = HttpMethods.HttpRequest(url, proxy);
-      bool isAlive = (strHttpRes == null ? false : true);
-      return isAlive;
+      return strHttpRes != null;
     }
 
     // For advertiseServer
@@ -369,7 +368,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
                       , advertiseClient.m_cWaitPort.ToString());
 
         Array.Clear(bytes, 0, bytes.Length);
-        bytes[0] = (byte)0;
+        bytes[0] = 0;
 
         NetworkStream stream = client.GetStream();
         if (stream == null)

@@ -76,7 +76,7 @@ namespace DRADEVIO.OpenApiSDK.Inner.Base.Discovery.Methods
 			DRADEVIO.OpenApiSDK.Inner.Base.Discovery.SdkDiscoveryBase.m_AdvertiseClientTable = Hashtable.Synchronized(new Hashtable());
 
 			// Discovery.dllのアセンブリ読み込み
-			string discoveryFileName = "Discovery" + SdkInfo.GetAssemblyVersion().ToString().Trim('V') + "Impl.dll";
+			string discoveryFileName = "Discovery" + SdkInfo.GetAssemblyVersion().Trim('V') + "Impl.dll";
 			// The file name is the version text with any leading or trailing 'V' removed, so "V20"
 			// gives "Discovery20Impl.dll". A missing file throws here, outside any try, so Main
 			// ends before any service starts.
